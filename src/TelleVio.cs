@@ -527,6 +527,7 @@ namespace PelbeVik
             SPVersion = Microsoft.SharePoint.Administration.SPFarm.Local.BuildVersion.Major;
             SPBuild = Microsoft.SharePoint.Administration.SPFarm.Local.BuildVersion.Build;
             dmp += "<li>SP Version=" + SPVersion + "|Build=" + SPBuild;
+            isTile = (System.Web.HttpContext.Current.Request.QueryString["wp"] != null);
             defaultCity = _DefaultCity;
             if (isTile)
             {
@@ -534,7 +535,6 @@ namespace PelbeVik
             }
             useGeoLocation = (defaultCity.ToLower() == "geolocation");
             if (useGeoLocation) ajax = true;
-            isTile = (System.Web.HttpContext.Current.Request.QueryString["wp"] != null);
             isSPFx = (!String.IsNullOrEmpty(this.Page.Request.QueryString["ifr"]));
             String wpclass = "";
             bool enterSubmit = false;
@@ -924,8 +924,7 @@ namespace PelbeVik
                 try
                 {
                     bool isDirty = false;
-                    System.Web.UI.WebControls.WebParts.WebPartManager wpm = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page);
-                    isDirty = (wpm != null); // only for web part pages
+                    isDirty = HasWebPartManager(); // only for web part pages
                     InstallDate = DateTime.Now;
                     if (isDirty)
                         SetPersonalizationDirty();
@@ -935,6 +934,10 @@ namespace PelbeVik
                     lit += "Web Part Manager:" + ex.Message;
                 }
             }
+        }
+        private bool HasWebPartManager()
+        {
+            return System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(Page) != null;
         }
         private void GetData()
         {
@@ -1261,7 +1264,7 @@ namespace PelbeVik
                                 locationCode = xmlData.Substring(0, n);
                                 if (trace) dmp += "<li>MSN Location Code=" + locationCode;
                                 n = xmlData.IndexOf("weatherlocationname=");
-                                xmlData = xmlData.Substring(n + 20);
+                                xmlData = xmlData.Substring(n + 21);
                                 n = xmlData.IndexOf("\" ");
                                 locationName = xmlData.Substring(0, n);
                                 if (trace) dmp += "|Location=" + locationName;

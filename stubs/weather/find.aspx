@@ -1,0 +1,1 @@
+<%@ Page Language="C#" ContentType="text/xml" %><%= WeatherService.Find(Request.QueryString["weasearchstr"]) %>
