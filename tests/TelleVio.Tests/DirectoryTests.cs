@@ -1,0 +1,79 @@
+using Xunit;
+using static Site;
+
+// The signed-in user's city from the directory, and the tile mode.
+public class DirectoryTests
+{
+    [Fact]
+    public void SignedInUsersCityComesFromTheDirectory()
+    {
+        Assert.Contains("Redmond,  WA</a>", Part(Directory + "&prop.DefaultCity="));
+        Assert.Contains("London,  United Kingdom</a>", Part(Directory, @"CONTOSO\clara"));
+        Assert.Contains("Zurich,  Switzerland</a>", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\bruno"));
+        // a country code that the code does not map is named by the appSetting AEWW_<code>
+        Assert.Contains("Tokyo,  Japan</a>", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\fumiko"));
+        // no country: the city alone
+        Assert.Contains("Tokyo,  Japan</a>", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\erin"));
+    }
+
+    [Fact]
+    public void UnitMappingsPickUnitsByCountry()
+    {
+        string mappings = Directory + "&prop.UnitMappings=" + System.Uri.EscapeDataString("US=F;CH=C");
+        Assert.Contains("1&deg;C", Part(mappings, @"CONTOSO\bruno"));
+        Assert.Contains("48&deg;F", Part(mappings));
+        Assert.Contains("46&deg;F", Part(mappings, @"CONTOSO\clara"));
+    }
+
+    [Fact]
+    public void ZipCodeAndDirectoryCityName()
+    {
+        string zip = Part(Directory + "&prop.DefaultCity=&usezip=1&aetrace=1", @"CONTOSO\erin");
+        Assert.Contains("<li>postalCode=98052", zip);
+        Assert.Contains("Redmond,  WA</a>", zip);
+        Assert.Contains("Redmond,  WA</a>", Part(Directory + "&prop.UseZip=true&prop.DefaultCity=Tokyo"));
+        Assert.Contains("'view details..'>Redmond</a>", Part(Directory + "&prop.Options=" + System.Uri.EscapeDataString(Service + "|showadcity=1")));
+    }
+
+    [Fact]
+    public void LookedUpCityIsCached()
+    {
+        Part(Directory + "&cache=60");
+        Assert.Contains("<li>fetching from AD cache: Redmond,WA", Part(Directory + "&cache=60&aetrace=1"));
+        Assert.Contains("<li>get AD city", Part(Directory + "&aetrace=1"));
+    }
+
+    [Fact]
+    public void SimpleBindUsesTheAccount()
+    {
+        string account = Directory + "&prop.ADusername=" + System.Uri.EscapeDataString("cn=reader,dc=contoso,dc=com");
+        Assert.Contains("Redmond,  WA</a>", Part(account + "&prop.ADpassword=weather"));
+        Assert.Contains("AD Access Error for User alice :", Part(account + "&prop.ADpassword=wrong"));
+    }
+
+    [Fact]
+    public void DirectoryErrorPathsAreWorded()
+    {
+        Assert.Contains("No AD entry found for user: nobody", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\nobody"));
+        Assert.Contains("City is not defined for this user: dave", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\dave"));
+        Assert.Contains("Zurich,  Switzerland</a>", Part(Directory, @"CONTOSO\dave"));
+        Assert.Contains("AD Access Error for User alice :", Part("prop.ADserver=LDAP://127.0.0.1:8390&prop.ADroot=dc=contoso,dc=com"));
+        Assert.Contains("Zurich,  Switzerland</a>", Part(Directory, "frank"));
+        Assert.Contains("Please specify LDAP server!", Part("prop.DefaultCity=&prop.ADroot=Cities"));
+    }
+
+    [Fact]
+    public void TileTakesItsSettingsFromTheQuery()
+    {
+        string tile = Part("wp=1&defaultcity=Tokyo&layout=verticalNarrow&nbrdays=2&ifr=7");
+        Assert.Contains("class=\"AEWE\"", tile);
+        Assert.Contains("Tokyo,  Japan</a>", tile);
+        Assert.Contains("cellspacing=1", tile);
+        Assert.DoesNotContain(">" + ShortDay(9) + "</span>", tile);
+        Assert.Contains(">" + ShortDay(9, 2) + "</span>", tile);
+        Assert.DoesNotContain(">" + ShortDay(9, 3) + "</span>", tile);
+        Assert.Matches("</table>.*AEIF_7.*Evaluation Version", tile.Replace("\n", " "));
+        string directory = Part("wp=1&defaultcity=&adserver=LDAP://127.0.0.1:8389&adroot=dc=contoso,dc=com&aduser=cn=reader,dc=contoso,dc=com&adpassword=weather");
+        Assert.Contains("Redmond,  WA</a>", directory);
+    }
+}
