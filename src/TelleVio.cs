@@ -464,7 +464,7 @@ namespace PelbeVik
                if (trace) dmp+="<li>GeoLocation="+HttpUtility.HtmlEncode(GeoLocation.Value);
                 defaultCity = GeoLocation.Value;
                 selectedCity = defaultCity;
-                if (_PageReload == 0) { Timer1.Enabled = false; } else { Timer1.Interval = _PageReload * 1000; } 
+                if (_PageReload == 0) { Timer1.Enabled = false; } else { Timer1.Interval = _PageReload * 1000 * 60; } 
             }
             GetData();
             if (trace)
@@ -2373,7 +2373,7 @@ namespace PelbeVik
                     this.EnsureChildControls();
                     GeoLocation.RenderControl(writer);
                 }
-                GetData();
+                if (!ajax || String.IsNullOrEmpty(panelContent.Text)) GetData(); // an AJAX event has fetched it already
                 if (ajax)
                 {
                     panelContent.Text = lit;

@@ -25,7 +25,7 @@ static class Site
         if (ajax) request.Headers.Add("X-MicrosoftAjax", "Delta=true");
         if (form != null) request.Content = new FormUrlEncodedContent(form);
         var response = client.Send(request);
-        LastCookie = response.Headers.TryGetValues("Set-Cookie", out var cookies) ? cookies.First().Split(';')[0] : null;
+        LastCookie = response.Headers.TryGetValues("Set-Cookie", out var cookies) ? string.Join("; ", cookies.Select(c => c.Split(';')[0])) : null;
         string body = response.Content.ReadAsStringAsync().Result;
         Assert.True(response.IsSuccessStatusCode, body);
         return body;
@@ -61,6 +61,13 @@ static class Site
         form.AddRange(fields.Select(f => new KeyValuePair<string, string>(f.name, f.value)));
         bool ajax = fields.Any(f => f.name == "__ASYNCPOST");
         return Send(HttpMethod.Post, "/Default.aspx?" + query + "&cache=0", user, form, null, ajax);
+    }
+
+    // an asynchronous postback of the UpdatePanel, as the ScriptManager's partial rendering sends it
+    public static string Async(string page, string query, string target, params (string name, string value)[] fields)
+    {
+        string panel = Regex.Match(page, "<div id=\"(WeatherWebPart_ctl\\d+)\">").Groups[1].Value.Replace('_', '$');
+        return PostBack(page, query, @"CONTOSO\alice", fields.Append(("ScriptManager1", panel + "|" + target)).Append(("__ASYNCPOST", "true")).ToArray());
     }
 
     public static string CityBox(string page)
