@@ -12,7 +12,7 @@ public class CityTests
     {
         string page = Page(Box);
         Assert.Contains("value=\" Go \"", page);
-        string london = PostBack(page, Box, @"CONTOSO\alice", (CityBox(page), "London"), ("WeatherWebPart$CityButton", " Go "));
+        string london = PostBack(page, Url(Box), @"CONTOSO\alice", (CityBox(page), "London"), ("WeatherWebPart$CityButton", " Go "));
         Assert.Contains("London,  United Kingdom</a>", Of(london));
         string cookie = LastCookie;
         Assert.Contains(@"TelleVioCityCONTOSO\alice=City=London", cookie);

@@ -13,9 +13,9 @@ public class HostTests
     {
         string page = Page();
         Assert.Contains("Zurich,  Switzerland</a>", Of(page));
-        string london = Of(PostBack(page, "", @"CONTOSO\alice", ("__EVENTTARGET", "CityList"), ("CityList", "London")));
+        string london = Of(PostBack(page, Url(""), @"CONTOSO\alice", ("__EVENTTARGET", "CityList"), ("CityList", "London")));
         Assert.Contains("London,  United Kingdom</a>", london);
-        Assert.Contains("Zurich,  Switzerland</a>", Of(PostBack(page, "", @"CONTOSO\alice", ("__EVENTTARGET", "CityList"), ("CityList", ""))));
+        Assert.Contains("Zurich,  Switzerland</a>", Of(PostBack(page, Url(""), @"CONTOSO\alice", ("__EVENTTARGET", "CityList"), ("CityList", ""))));
     }
 
     [Fact]

@@ -34,10 +34,14 @@ static class Site
     public static string LastCookie;
 
     // the whole page; a query without cache= skips the weather cache, since its key holds city and units only
+    public static string Url(string query)
+    {
+        return "/Default.aspx?" + query + (query.Contains("cache=") ? "" : "&cache=0");
+    }
+
     public static string Page(string query = "", string user = @"CONTOSO\alice", string cookie = null)
     {
-        if (!query.Contains("cache=")) query += "&cache=0";
-        return Send(HttpMethod.Get, "/Default.aspx?" + query, user, null, cookie);
+        return Send(HttpMethod.Get, Url(query), user, null, cookie);
     }
 
     // the web part's own markup
@@ -52,22 +56,22 @@ static class Site
         return page.Substring(start, page.IndexOf("<div class=\"connected-list\">") - start);
     }
 
-    // posts the page back with its hidden fields and the given fields
-    public static string PostBack(string page, string query, string user, params (string name, string value)[] fields)
+    // posts the page back to its url with its hidden fields and the given fields
+    public static string PostBack(string page, string url, string user, params (string name, string value)[] fields)
     {
         var form = Regex.Matches(page, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"")
             .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, System.Net.WebUtility.HtmlDecode(m.Groups[2].Value)))
             .Where(f => !fields.Any(g => g.name == f.Key)).ToList();
         form.AddRange(fields.Select(f => new KeyValuePair<string, string>(f.name, f.value)));
         bool ajax = fields.Any(f => f.name == "__ASYNCPOST");
-        return Send(HttpMethod.Post, "/Default.aspx?" + query + "&cache=0", user, form, null, ajax);
+        return Send(HttpMethod.Post, url, user, form, null, ajax);
     }
 
     // an asynchronous postback of the UpdatePanel, as the ScriptManager's partial rendering sends it
     public static string Async(string page, string query, string target, params (string name, string value)[] fields)
     {
         string panel = Regex.Match(page, "<div id=\"(WeatherWebPart_ctl\\d+)\">").Groups[1].Value.Replace('_', '$');
-        return PostBack(page, query, @"CONTOSO\alice", fields.Append(("ScriptManager1", panel + "|" + target)).Append(("__ASYNCPOST", "true")).ToArray());
+        return PostBack(page, Url(query), @"CONTOSO\alice", fields.Append(("ScriptManager1", panel + "|" + target)).Append(("__ASYNCPOST", "true")).ToArray());
     }
 
     public static string CityBox(string page)
