@@ -1183,10 +1183,6 @@ namespace PelbeVik
                                 }
                                 locationCode = cityState;
                                 if (trace) dmp += "<li>City assigned: " + cityState;
-                                if ((!noCache) && (!myUseZip) && (!usesDefaultCity))
-                                {
-                                    System.Web.HttpContext.Current.Cache.Add(cityCacheKey, cityState + "|" + adCity, null, DateTime.Now.AddMinutes(cacheDuration * 10), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
-                                }
                             }
                             else
                             {

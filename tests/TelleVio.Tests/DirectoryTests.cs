@@ -36,11 +36,13 @@ public class DirectoryTests
     }
 
     [Fact]
-    public void LookedUpCityIsCached()
+    public void LookedUpZipCodeIsCached()
     {
-        Part(Directory + "&cache=60");
-        Assert.Contains("<li>fetching from AD cache: Redmond,WA", Part(Directory + "&cache=60&aetrace=1"));
-        Assert.Contains("<li>get AD city", Part(Directory + "&aetrace=1"));
+        Part(Directory + "&usezip=1&cache=60");
+        string cached = Part(Directory + "&usezip=1&cache=60&aetrace=1");
+        Assert.Contains("<li>fetching from AD cache: 98052", cached);
+        Assert.Contains("Redmond,  WA</a>", cached);
+        Assert.Contains("<li>get AD city", Part(Directory + "&usezip=1&aetrace=1"));
     }
 
     [Fact]
