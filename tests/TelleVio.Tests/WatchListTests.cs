@@ -36,4 +36,15 @@ public class WatchListTests
         Assert.DoesNotContain("London", dialog);
         Assert.Contains("<option value=\"Tokyo\">Tokyo</option>", dialog);
     }
+
+    [Fact]
+    public void LocalizationNamesTheButtonsAndTheDialog()
+    {
+        string part = Part("prop.hasCityTextbox=true&prop.ADroot=Cities&prop.Localization=" + System.Uri.EscapeDataString("Stadt;Wind;Feuchte;Hole;Neu;Meine;Entferne;Wahl;Gut;Nein"));
+        Assert.Contains("Stadt: <input", part);
+        Assert.Contains("value=\"Hole\"", part);
+        Assert.Contains("value=\"Neu\"", part);
+        Assert.Contains("value='Meine' onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'http://127.0.0.1:8480/_layouts/15/TelleVioADWebpart/AEWWSelectCity.aspx?IsDlg=1&List=Cities&popOkay=Gut&popCancel=Nein&ops=add', title:'Wahl'", part);
+        Assert.Contains("value='Entferne'", part);
+    }
 }
