@@ -21,12 +21,13 @@ sealed class Browser : IDisposable
         process = Process.Start(new ProcessStartInfo("/usr/bin/chromium", "--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking"
             + " --disable-component-update --disable-sync --remote-debugging-address=127.0.0.1 --remote-debugging-port=9333 --user-data-dir=" + profile + " about:blank")
             { RedirectStandardError = true, RedirectStandardOutput = true });
+        HttpClient client = new HttpClient();
         string target = null;
         for (int i = 0; i < 100 && target == null; i++)
         {
             try
             {
-                foreach (JsonElement page in JsonDocument.Parse(new HttpClient().GetStringAsync("http://127.0.0.1:9333/json/list").Result).RootElement.EnumerateArray())
+                foreach (JsonElement page in JsonDocument.Parse(client.GetStringAsync("http://127.0.0.1:9333/json/list").Result).RootElement.EnumerateArray())
                     if (page.GetProperty("type").GetString() == "page") target = page.GetProperty("webSocketDebuggerUrl").GetString();
             }
             catch (AggregateException)

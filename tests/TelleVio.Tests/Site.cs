@@ -18,7 +18,7 @@ static class Site
 
     public static string Send(HttpMethod method, string url, string user, IEnumerable<KeyValuePair<string, string>> form = null, string cookie = null, bool ajax = false)
     {
-        var request = new HttpRequestMessage(method, url.StartsWith("http") ? url : Root + url);
+        var request = new HttpRequestMessage(method, Root + url);
         request.Headers.Add("User-Agent", "Mozilla/5.0 (X11; Linux x86_64) Chrome/120.0");
         request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":weather")));
         if (cookie != null) request.Headers.Add("Cookie", cookie);
@@ -33,12 +33,13 @@ static class Site
 
     public static string LastCookie;
 
-    // the whole page; a query without cache= skips the weather cache, since its key holds city and units only
+    // the page's url; a query without cache= skips the weather cache, since its key holds city and units only
     public static string Url(string query)
     {
         return "/Default.aspx?" + query + (query.Contains("cache=") ? "" : "&cache=0");
     }
 
+    // the whole page
     public static string Page(string query = "", string user = @"CONTOSO\alice", string cookie = null)
     {
         return Send(HttpMethod.Get, Url(query), user, null, cookie);

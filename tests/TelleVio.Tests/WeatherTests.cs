@@ -34,7 +34,7 @@ public class WeatherTests
         Assert.Contains("TelleVioADWebpart/s14.png' border=0", horizontal);
         string wide = Part("prop.Layout=verticalWide");
         Assert.Contains("<td width=85>", wide);
-        Assert.Contains("<strong>Monday</strong>".Replace("Monday", System.DateTime.UtcNow.AddHours(1).DayOfWeek.ToString()), wide);
+        Assert.Contains("<strong>" + System.DateTime.UtcNow.AddHours(1).DayOfWeek + "</strong>", wide);
         string narrow = Part("prop.Layout=verticalNarrow");
         Assert.Contains("cellspacing=1", narrow);
         Assert.Contains("TelleVioADWebpart/14.png' border=0", narrow);
