@@ -446,7 +446,7 @@ namespace PelbeVik
             if (trace) dmp += "<li><b>TimerTick</b><li>" + DateTime.Now.ToLongTimeString();
             if (!isConnected && !cityViaUrl || justClicked)
             {
-                if ((String.IsNullOrEmpty(adServer)) && (!String.IsNullOrEmpty(defaultCity)))
+                if (!_hasCityTextbox && (String.IsNullOrEmpty(adServer)) && (!String.IsNullOrEmpty(defaultCity)))
                 {
                     selectedCity = defaultCity;
                 }

@@ -38,6 +38,8 @@ public class CityTests
         Assert.Single(Regex.Matches(go, "London,  United Kingdom</a>"));
         string tick = Async(page, query, "WeatherWebPart$AEWW_Timer", ("__EVENTTARGET", "WeatherWebPart$AEWW_Timer"));
         Assert.Single(Regex.Matches(tick, "Zurich,  Switzerland</a>"));
+        string typed = Async(page, query, "WeatherWebPart$AEWW_Timer", ("__EVENTTARGET", "WeatherWebPart$AEWW_Timer"), (CityBox(page), "London"));
+        Assert.Single(Regex.Matches(typed, "London,  United Kingdom</a>"));
         Assert.Contains("{\"enabled\":false", Page("prop.Options=" + System.Uri.EscapeDataString(Service + "|ajax=1")));
     }
 

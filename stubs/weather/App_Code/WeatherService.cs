@@ -22,6 +22,16 @@ public static class WeatherService
         }
     }
 
+    // the address this application was asked on: scheme, host, port and the application's path
+    static string Root
+    {
+        get
+        {
+            HttpRequest request = HttpContext.Current.Request;
+            return request.Url.GetLeftPart(UriPartial.Authority) + request.ApplicationPath.TrimEnd('/');
+        }
+    }
+
     static double Number(XElement e, string name)
     {
         return double.Parse((string)e.Attribute(name), CultureInfo.InvariantCulture);
@@ -96,7 +106,7 @@ public static class WeatherService
             new XAttribute("weatherlocationcode", code),
             new XAttribute("weatherlocationname", (string)location.Attribute("name")),
             new XAttribute("degreetype", celsius ? "C" : "F"),
-            new XAttribute("url", "http://127.0.0.1/weather/data.aspx?wealocations=" + code),
+            new XAttribute("url", Root + "/data.aspx?wealocations=" + code),
             new XAttribute("entityid", code),
             new XAttribute("timezone", (string)location.Attribute("timezone")),
             new XElement("current",
@@ -132,7 +142,7 @@ public static class WeatherService
             DateTime now = LocalTime(location);
             XElement item = new XElement("item",
                 new XElement("title", "Conditions for " + (string)location.Attribute("name") + " at " + now.ToString("h:mm tt", CultureInfo.InvariantCulture)),
-                new XElement("link", "http://127.0.0.1/weather/forecastrss.aspx?p=" + (string)location.Attribute("code")),
+                new XElement("link", Root + "/forecastrss.aspx?p=" + (string)location.Attribute("code")),
                 new XElement(yweather + "condition",
                     new XAttribute("text", (string)location.Attribute("skytext")),
                     new XAttribute("code", (string)location.Attribute("skycode")),
