@@ -450,7 +450,7 @@ namespace PelbeVik
                 {
                     selectedCity = defaultCity;
                 }
-                else {
+                else if (_hasCityTextbox) {
                     selectedCity = CityTextbox.Text;
                 }
                 if ((String.IsNullOrEmpty(adServer)) && (String.IsNullOrEmpty(selectedCity)))

@@ -14,6 +14,9 @@ public class DirectoryTests
         Assert.Contains("Tokyo,  Japan</a>", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\fumiko"));
         // no country: the city alone
         Assert.Contains("Tokyo,  Japan</a>", Part(Directory + "&prop.DefaultCity=", @"CONTOSO\erin"));
+        // the AJAX panel's timer, with no city box, asks the directory as the render does
+        string ajax = Directory + "&prop.DefaultCity=&prop.PageReload=2&prop.Options=" + System.Uri.EscapeDataString(Service + "|ajax=1");
+        Assert.Contains("Redmond,  WA</a>", Async(Page(ajax), ajax, "WeatherWebPart$AEWW_Timer", ("__EVENTTARGET", "WeatherWebPart$AEWW_Timer")));
     }
 
     [Fact]
