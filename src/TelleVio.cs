@@ -64,7 +64,7 @@ namespace PelbeVik
         protected string _LicenseKey = "";
         protected DateTime _InstallDate;
         public static String licenseInfo = "";
-        public static String cookieName = "";
+        public String cookieName = "";
         private String myField = "";
         private IWebPartField myProvider;
         private String lit = "";
@@ -518,7 +518,7 @@ namespace PelbeVik
         {
             isDisabled = (this.Page.Request.QueryString["AEdisabled"] == "1") || (this.Title.EndsWith("/disabled"));
             if (isDisabled) return;
-            if (System.Web.HttpContext.Current.Request.QueryString["aetrace"] != null)
+            if ((System.Web.HttpContext.Current.Request.QueryString["aetrace"] != null) && (System.Web.HttpContext.Current.Request.IsLocal))
             {
                 aetrace = Int32.Parse(System.Web.HttpContext.Current.Request.QueryString["aetrace"]);
                 trace = true;
@@ -788,7 +788,7 @@ namespace PelbeVik
                 }
                 String dlg = url;
                 if (SPVersion >= 15) { dlg += "/_layouts/15/"; } else { dlg += "/_layouts/"; }
-                dlg += "TelleVioADWebpart/AEWWSelectCity.aspx?IsDlg=1&List=" + watchList + "&popOkay=" + okbtext + "&popCancel=" + cnbtext;
+                dlg += "TelleVioADWebpart/AEWWSelectCity.aspx?IsDlg=1&List=" + HttpUtility.UrlEncode(watchList) + "&popOkay=" + okbtext + "&popCancel=" + cnbtext;
                 String dclick = "javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + dlg + "&ops=add', title:'" + sltitle + "', dialogReturnValueCallback:RefreshCallback})}tdql1();";
                 String mycitiestitle = "My Cities";
                 if (localButtons.Length > 5)
@@ -1380,7 +1380,7 @@ namespace PelbeVik
                             lit += "<br>Error accessing the " + dataProvider + " weather service:" + ex.Message;
                         }
 
-                        if (!noCache)
+                        if ((!noCache) && (xmlData != null))
                         {
                             try
                             {
@@ -2339,7 +2339,7 @@ namespace PelbeVik
                         String prurl = HttpContext.Current.Request.Url.PathAndQuery;
                         String rscript = "<script type=\"text/javascript\">\n";
                         rscript += "function RefreshCallback(dialogResult, returnValue) {\n";
-                        rscript += "  if (returnValue != null) location.href = '" + prurl + "';\n";
+                        rscript += "  if (returnValue != null) location.href = '" + HttpUtility.JavaScriptStringEncode(prurl) + "';\n";
                         rscript += "};\n";
                         rscript += "</script>\n";
                         citylook += rscript;
@@ -2381,7 +2381,7 @@ namespace PelbeVik
                     {
                         String ifr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
                         lit += "<script type=\"text/javascript\">\n";
-                        lit += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifr + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
+                        lit += "window.onload=function() {window.parent.document.getElementById('AEIF_" + HttpUtility.JavaScriptStringEncode(ifr) + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
                         lit += "</script>\n";
                     }
                     writer.Write(lit);

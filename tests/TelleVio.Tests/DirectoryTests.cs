@@ -78,6 +78,11 @@ public class DirectoryTests
         Assert.Contains(">" + ShortDay(9, 2) + "</span>", tile);
         Assert.DoesNotContain(">" + ShortDay(9, 3) + "</span>", tile);
         Assert.Matches("</table>.*AEIF_7.*Evaluation Version", tile.Replace("\n", " "));
+        // query values with a quote stay inside the scripts' strings
+        string quoted = Part("wp=1&defaultcity=Tokyo&ifr=tile's&adroot=Bob's%20Cities&prop.hasCityTextbox=true");
+        Assert.Contains("getElementById('AEIF_tile\\u0027s')", quoted);
+        Assert.Contains("AEWWSelectCity.aspx?IsDlg=1&List=Bob%27s+Cities&", quoted);
+        Assert.Matches("location.href = '/Default.aspx[^']*ifr=tile\\\\u0027s", quoted);
         string directory = Part("wp=1&defaultcity=&adserver=LDAP://127.0.0.1:8389&adroot=dc=contoso,dc=com&aduser=cn=reader,dc=contoso,dc=com&adpassword=weather");
         Assert.Contains("Redmond,  WA</a>", directory);
     }

@@ -16,6 +16,10 @@ public class WeatherTests
         Assert.Contains("Tokyo,  Japan</a>", tokyo);
         Assert.Contains("54&deg;F", tokyo);
         Assert.Contains(">" + ShortDay(9) + "</span>", tokyo);
+        // a failed weather service call is not cached: the next view asks the service again
+        string down = "prop.DefaultCity=Tokyo&units=C&cache=5&prop.Options=" + System.Uri.EscapeDataString("webservice=" + Root + "/weather/none.aspx?src=vista");
+        Assert.Contains("Error accessing the MSN weather service:", Part(down));
+        Assert.Contains("Tokyo,  Japan</a>", Part("prop.DefaultCity=Tokyo&units=C&cache=5"));
     }
 
     [Fact]
