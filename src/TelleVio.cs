@@ -966,7 +966,7 @@ namespace PelbeVik
                 alias = defaultCity.Substring(i + 1);
                 defaultCity = defaultCity.Substring(0, i);
             }
-            String locality = "f";
+            String degreeType = "f";
             Boolean useC = _Units;
             if (System.Web.HttpContext.Current.Request.QueryString["units"] != null)
             {
@@ -974,7 +974,7 @@ namespace PelbeVik
             }
             if (useC)
             {
-                locality = "c";
+                degreeType = "c";
             }
             String locationCode = "";
             String cityState = "";
@@ -1135,18 +1135,18 @@ namespace PelbeVik
                                         String ADcountry = entry.Properties["c"].Value.ToString();
                                         if (trace) dmp += "<li>Found country=" + ADcountry;
                                         // now look up the unit mapping
-                                        char[] CS = new char[2] { ',', ';' };
-                                        string[] mappings = _UnitMappings.Split(CS);
+                                        char[] separators = new char[2] { ',', ';' };
+                                        string[] mappings = _UnitMappings.Split(separators);
                                         for (int j = 0; j <= mappings.Length - 1; j++)
                                         {
-                                            string u = mappings[j].Trim().ToLower();
-                                            if (trace) dmp += "<li>" + j + "=" + u;
-                                            i = u.IndexOf(ADcountry.ToLower() + "=");
+                                            string mapping = mappings[j].Trim().ToLower();
+                                            if (trace) dmp += "<li>" + j + "=" + mapping;
+                                            i = mapping.IndexOf(ADcountry.ToLower() + "=");
                                             if (i >= 0)
                                             {
-                                                int p = u.IndexOf("=");
-                                                locality = u.Substring(p + 1);
-                                                if (trace) dmp += "<li>FOUND!" + p + "/" + locality + "<br>";
+                                                int p = mapping.IndexOf("=");
+                                                degreeType = mapping.Substring(p + 1);
+                                                if (trace) dmp += "<li>FOUND!" + p + "/" + degreeType + "<br>";
                                                 break;
                                             }
                                         }
@@ -1218,7 +1218,7 @@ namespace PelbeVik
             if (trace) dmp += "<li>AD final LocationCode=" + HttpUtility.HtmlEncode(locationCode) + "<li>AD City=" + HttpUtility.HtmlEncode(adCity);
             if (cityState.ToLower() == "geolocation") { return; }
 
-            String cacheKey = "AEMSNWeather" + cityState + locality;
+            String cacheKey = "AEMSNWeather" + cityState + degreeType;
             if (trace) dmp += "<li>CacheKey=" + HttpUtility.HtmlEncode(cacheKey);
             String xmlData = null;
             Double ADtimezoneOffset = 0;
@@ -1237,12 +1237,12 @@ namespace PelbeVik
                         {
                             lookupUrl = "http://weather.service.msn.com/find.aspx?src=vista&outputview=search&weasearchstr=";
                         }
-                        String swu = "";
+                        String lookupService = "";
                         int q = lookupUrl.IndexOf("?");
-                        if (q > 0) swu = lookupUrl.Substring(0, q);
+                        if (q > 0) lookupService = lookupUrl.Substring(0, q);
                         try
                         {
-                            if (trace) dmp += "<li>accessing Location Web Service " + swu + ": " + HttpUtility.HtmlEncode(cityState);
+                            if (trace) dmp += "<li>accessing Location Web Service " + lookupService + ": " + HttpUtility.HtmlEncode(cityState);
                             System.Net.HttpWebRequest conn = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(lookupUrl + cityState);
                             conn.Timeout = _HttpTimeout * 1000;
                             System.Net.WebResponse response = conn.GetResponse();
@@ -1254,11 +1254,11 @@ namespace PelbeVik
                             }
                             stIn.Close();
                             response.Close();
-                            Boolean LocationOk = false;
+                            Boolean locationFound = false;
                             int n = xmlData.IndexOf("<weather weatherlocationcode");
                             if (n >= 0)
                             {
-                                LocationOk = true;
+                                locationFound = true;
                                 xmlData = xmlData.Substring(n + 30);
                                 n = xmlData.IndexOf("\" ");
                                 locationCode = xmlData.Substring(0, n);
@@ -1274,7 +1274,7 @@ namespace PelbeVik
                                 searchLocation = xmlData.Substring(0, n);
                                 if (trace) dmp += "|Search Location=" + searchLocation;
                             }
-                            if (!LocationOk)
+                            if (!locationFound)
                             {
                                 if ((!String.IsNullOrEmpty(defaultCity)) && (!personalized))
                                 {
@@ -1290,7 +1290,7 @@ namespace PelbeVik
                         }
                         catch (Exception ex)
                         {
-                            lit += "<br>Error accessing the location web service at " + swu + "=" + ex.Message;
+                            lit += "<br>Error accessing the location web service at " + lookupService + "=" + ex.Message;
                             return;
                         }
                     }
@@ -1307,27 +1307,27 @@ namespace PelbeVik
                                 int qq = alt.IndexOf("=");
                                 if (qq > 0)
                                 {
-                                    String findl = alt.Substring(0, qq);
-                                    String rell = alt.Substring(qq + 1);
-                                    String tal = "";
-                                    qq = rell.IndexOf("|");
+                                    String fromLocation = alt.Substring(0, qq);
+                                    String toLocation = alt.Substring(qq + 1);
+                                    String toAlias = "";
+                                    qq = toLocation.IndexOf("|");
                                     if (qq > 0)
                                     {
-                                        tal = rell.Substring(qq + 1);
-                                        rell = rell.Substring(0, qq);
+                                        toAlias = toLocation.Substring(qq + 1);
+                                        toLocation = toLocation.Substring(0, qq);
                                     }
-                                    if (findl == location)
+                                    if (fromLocation == location)
                                     {
-                                        location = rell;
-                                        alias = tal;
+                                        location = toLocation;
+                                        alias = toAlias;
                                         if (trace) dmp += "<li>using alternate Alias:" + alias;
                                         aliasOverride = true;
                                         break;
                                     }
-                                    else if (findl == cityState)
+                                    else if (fromLocation == cityState)
                                     {
-                                        location = rell;
-                                        alias = tal;
+                                        location = toLocation;
+                                        alias = toAlias;
                                         if (trace) dmp += "<li>using alternate Alias:" + alias;
                                         aliasOverride = true;
                                         break;
@@ -1353,16 +1353,16 @@ namespace PelbeVik
                                 if (location.StartsWith("@"))
                                 {
                                     location = location.Substring(1);
-                                    weatherUri = yahooProviderUrl + "?w=" + location + "&u=" + locality;
+                                    weatherUri = yahooProviderUrl + "?w=" + location + "&u=" + degreeType;
                                 }
                                 else
                                 {
-                                    weatherUri = yahooProviderUrl + "?p=" + location + "&u=" + locality;
+                                    weatherUri = yahooProviderUrl + "?p=" + location + "&u=" + degreeType;
                                 }
                             }
                             else
                             {
-                                weatherUri = serviceUrl + "&wealocations=" + par + location + "&weadegreetype=" + locality + culture;
+                                weatherUri = serviceUrl + "&wealocations=" + par + location + "&weadegreetype=" + degreeType + culture;
                             }
                             if (trace) dmp += "<li>Provider URL=" + weatherUri;
                             System.Net.HttpWebRequest conn = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(weatherUri);
@@ -1423,18 +1423,18 @@ namespace PelbeVik
                                 int qq = alt.IndexOf("=");
                                 if (qq > 0)
                                 {
-                                    String findl = alt.Substring(0, qq);
-                                    String rell = alt.Substring(qq + 1);
-                                    String tal = "";
-                                    int qqq = rell.IndexOf("|");
+                                    String fromLocation = alt.Substring(0, qq);
+                                    String toLocation = alt.Substring(qq + 1);
+                                    String toAlias = "";
+                                    int qqq = toLocation.IndexOf("|");
                                     if (qqq > 0)
                                     {
-                                        tal = rell.Substring(qqq + 1);
-                                        rell = rell.Substring(0, qqq);
+                                        toAlias = toLocation.Substring(qqq + 1);
+                                        toLocation = toLocation.Substring(0, qqq);
                                     }
-                                    if (findl == location)
+                                    if (fromLocation == location)
                                     {
-                                        alias = tal;
+                                        alias = toAlias;
                                         if (trace) dmp += "<li>using alternate Alias:" + alias;
                                         aliasOverride = true;
                                         break;
@@ -1490,7 +1490,7 @@ namespace PelbeVik
                             }
                         }
 
-                        String cityaa = "";
+                        String cityName = "";
                         String observationTime = "";
                         String serviceUrl = "";
                         String temperatureUnit = "";
@@ -1529,17 +1529,17 @@ namespace PelbeVik
                             {
                                 try
                                 {
-                                    cityaa = node.InnerText;
-                                    if (cityaa.StartsWith("Conditions for"))
+                                    cityName = node.InnerText;
+                                    if (cityName.StartsWith("Conditions for"))
                                     {
-                                        cityaa = cityaa.Substring(14);
+                                        cityName = cityName.Substring(14);
                                     }
-                                    int p = cityaa.IndexOf(" at");
+                                    int p = cityName.IndexOf(" at");
                                     if (p > 0)
                                     {
-                                        observationTime = cityaa.Substring(p + 4);
+                                        observationTime = cityName.Substring(p + 4);
                                         if (trace) dmp += "<li>Observation Time=" + observationTime;
-                                        cityaa = cityaa.Remove(p);
+                                        cityName = cityName.Remove(p);
                                     }
                                 } catch
                                 {
@@ -1547,16 +1547,16 @@ namespace PelbeVik
                                     return;
                                 }
                             }
-                            if (trace) dmp += "<li>Returned City=" + cityaa;
+                            if (trace) dmp += "<li>Returned City=" + cityName;
                             if (!String.IsNullOrEmpty(searchLocation))
                             {
-                                cityaa = searchLocation;
+                                cityName = searchLocation;
                             }
                             if (((!String.IsNullOrEmpty(alias)) && (usesDefaultCity)) || (aliasOverride))
                             {
-                                cityaa = alias;
+                                cityName = alias;
                             }
-                            if (trace) dmp += "<li>Show City=" + cityaa;
+                            if (trace) dmp += "<li>Show City=" + cityName;
 
                             nodeList = wxmlDoc.GetElementsByTagName("yweather:units");
                             foreach (System.Xml.XmlElement node in nodeList)
@@ -1618,24 +1618,24 @@ namespace PelbeVik
                                 {
                                     if (!String.IsNullOrEmpty(serviceUrl))
                                     {
-                                        ht = ht.Replace("{city}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityaa.Replace(",", ", ") + "</a>");
+                                        ht = ht.Replace("{city}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityName.Replace(",", ", ") + "</a>");
                                     }
                                     else
                                     {
-                                        ht = ht.Replace("{city}", cityaa.Replace(",", ", "));
+                                        ht = ht.Replace("{city}", cityName.Replace(",", ", "));
                                     }
                                 } else if (ht.Contains("{justcity}")) {
-                                    int q = cityaa.IndexOf(",");
+                                    int q = cityName.IndexOf(",");
                                     if (q>0) {
-                                        cityaa = cityaa.Remove(q);
+                                        cityName = cityName.Remove(q);
                                     }
                                     if (!String.IsNullOrEmpty(serviceUrl))
                                     {
-                                        ht = ht.Replace("{justcity}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityaa + "</a>");
+                                        ht = ht.Replace("{justcity}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityName + "</a>");
                                     }
                                     else
                                     {
-                                        ht = ht.Replace("{justcity}", cityaa);
+                                        ht = ht.Replace("{justcity}", cityName);
                                     }
                                 }
                                 if (ht.Contains("{observationtime}"))
@@ -1846,21 +1846,21 @@ namespace PelbeVik
                             XmlNodeList nodeList = wxmlDoc.SelectNodes("weatherdata/weather");
                             foreach (System.Xml.XmlNode node in nodeList)
                             {
-                                cityaa = node.Attributes["weatherlocationname"].InnerText;
-                                if (trace) dmp += "<li>Returned City=" + cityaa;
+                                cityName = node.Attributes["weatherlocationname"].InnerText;
+                                if (trace) dmp += "<li>Returned City=" + cityName;
                                 if (!String.IsNullOrEmpty(searchLocation))
                                 {
-                                    cityaa = searchLocation;
+                                    cityName = searchLocation;
                                 }
                            if (((!String.IsNullOrEmpty(alias)) && (usesDefaultCity)) || (aliasOverride))
                                 {
-                                    cityaa = alias;
+                                    cityName = alias;
                                 }
                                 if (showADcity)
                                 {
-                                    cityaa = adCity; // the city data from AD
+                                    cityName = adCity; // the city data from AD
                                 }
-                                if (trace) dmp += "<li>Show City=" + cityaa;
+                                if (trace) dmp += "<li>Show City=" + cityName;
                                 temperatureUnit = node.Attributes["degreetype"].InnerText;
                                 serviceUrl = node.Attributes["url"].InnerText;
                                 if (String.IsNullOrEmpty(serviceUrl))
@@ -1910,11 +1910,11 @@ namespace PelbeVik
                                 {
                                     if (!String.IsNullOrEmpty(serviceUrl))
                                     {
-                                        ht = ht.Replace("{city}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityaa.Replace(",", ", ") + "</a>");
+                                        ht = ht.Replace("{city}", "<a " + headerStyleStr + " href='" + serviceUrl + "' target=_blank title='view details..'>" + cityName.Replace(",", ", ") + "</a>");
                                     }
                                     else
                                     {
-                                        ht = ht.Replace("{city}", cityaa.Replace(",", ", "));
+                                        ht = ht.Replace("{city}", cityName.Replace(",", ", "));
                                     }
                                 }
                                 if (ht.Contains("{observationtime}"))
