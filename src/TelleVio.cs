@@ -734,8 +734,8 @@ namespace PelbeVik
                 {
                     this.Controls.Add(CityButton);
                     String userAgent = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
-                    String tua = System.Web.HttpContext.Current.Request.QueryString["useragent"];
-                    if (!String.IsNullOrEmpty(tua)) userAgent = tua;
+                    String userAgentOverride = System.Web.HttpContext.Current.Request.QueryString["useragent"];
+                    if (!String.IsNullOrEmpty(userAgentOverride)) userAgent = userAgentOverride;
                     bool isChrome = userAgent.Contains("chrome/");
                     if (trace) dmp += "<li>UserAgent=" + HttpUtility.HtmlEncode(userAgent) + "|Chrome=" + isChrome;
                     if ((isChrome)||(enterSubmit))
@@ -1221,7 +1221,7 @@ namespace PelbeVik
             String cacheKey = "AEMSNWeather" + cityState + degreeType;
             if (trace) dmp += "<li>CacheKey=" + HttpUtility.HtmlEncode(cacheKey);
             String xmlData = null;
-            Double ADtimezoneOffset = 0;
+            Double timezoneOffset = 0;
             bool aliasOverride = false;
             String locationName = "";
             String searchLocation = "";
@@ -1451,7 +1451,7 @@ namespace PelbeVik
 
                 if (trace) dmp += "<li>Time=" + DateTime.Now + ", Start xml reading";
                 int idx = 0;
-                int nodeCnt = 0;
+                int cellSpacing = 0;
                 layouts layout = _Layout;
                 if ((isTile) && (System.Web.HttpContext.Current.Request.QueryString["layout"] != null))
                 {
@@ -1459,7 +1459,7 @@ namespace PelbeVik
                 }
                 if (layout != layouts.horizontal)
                 {
-                    nodeCnt = 1;
+                    cellSpacing = 1;
                 }
                 String headerStyle = ConfigurationSettings.AppSettings["AEWW_HeaderStyle"];
                 if (String.IsNullOrEmpty(headerStyle)) { headerStyle = _HeaderStyle; }
@@ -1471,8 +1471,8 @@ namespace PelbeVik
                 if (headerStyle.Contains("width:100%")) { widthStr = " width=100%"; } 
                 String widthTile = "";
                 if ((isTile) && (layout != layouts.verticalNarrow)) { widthTile = " style=width:100%"; }
-                lit += "<table class=AEWWeather " + widthStr + widthTile + " border=0 cellpadding=2 cellspacing=" + nodeCnt + ">";
-                String dlog="";
+                lit += "<table class=AEWWeather " + widthStr + widthTile + " border=0 cellpadding=2 cellspacing=" + cellSpacing + ">";
+                String serviceError="";
                 if (!String.IsNullOrEmpty(xmlData))
                 {
                     try
@@ -1486,7 +1486,7 @@ namespace PelbeVik
                             int p2 = xmlData.IndexOf("\"", p + 14);
                             if (p2 > 0)
                             {
-                                dlog = xmlData.Substring(p+14, p2 - p - 14);
+                                serviceError = xmlData.Substring(p+14, p2 - p - 14);
                             }
                         }
 
@@ -1644,51 +1644,51 @@ namespace PelbeVik
                                 }
                                 if (ht.Contains("{timezone}"))
                                 {
-                                    String doffString = "UTC" + timezone;
+                                    String timezoneName = "UTC" + timezone;
                                     switch (timezone)
                                     {
                                         case "-8":
-                                            doffString = "PST";
+                                            timezoneName = "PST";
                                             break;
                                         case "-6":
-                                            doffString = "CST";
+                                            timezoneName = "CST";
                                             break;
                                         case "-5":
-                                            doffString = "EST";
+                                            timezoneName = "EST";
                                             break;
                                         case "-4":
-                                            doffString = "EDT";
+                                            timezoneName = "EDT";
                                             break;
                                         case "0":
-                                            doffString = "GMT";
+                                            timezoneName = "GMT";
                                             break;
                                         case "1":
-                                            doffString = "CET";
+                                            timezoneName = "CET";
                                             break;
                                         case "2":
-                                            doffString = "EET";
+                                            timezoneName = "EET";
                                             break;
                                         default:
                                             if (!timezone.StartsWith("-")) timezone = "+" + timezone;
-                                            doffString = "UTC" + timezone;
+                                            timezoneName = "UTC" + timezone;
                                             break;
                                     }
-                                    ht = ht.Replace("{timezone}", doffString);
+                                    ht = ht.Replace("{timezone}", timezoneName);
                                 }
                                 lit += "<tr><td style='" + headerStyle + "'" + colspan + ">" + ht + "</td></tr>";
                             }
-                            Boolean hasMorder = false;
+                            Boolean showCurrentLabel = false;
                             if (currentStyle.StartsWith("current;"))
                             {
-                                hasMorder = true;
+                                showCurrentLabel = true;
                                 currentStyle = currentStyle.Replace("current;", "");
                             }
                             String imageFormat = "png";
-                            String skyseason = "s";
+                            String smallIconPrefix = "s";
                             if (currentStyle.EndsWith("/gif"))
                             {
                                 imageFormat = "gif";
-                                skyseason = "";
+                                smallIconPrefix = "";
                                 currentStyle = currentStyle.Replace("/gif", "");
                             }
                             if (!String.IsNullOrEmpty(clickUrl))
@@ -1717,14 +1717,14 @@ namespace PelbeVik
                                 lit += "<a href='" + serviceUrl + "' target=_blank>";
                             }
                             String iconVSpace = "";
-                            if (hasMorder)
+                            if (showCurrentLabel)
                             {
                                 lit += "<span class=trong>Current</strong><br/>";
                                 iconVSpace = " style='margin-top:5px'";
                             }
                             if ((iconSize == "1") || (layout == layouts.horizontal))
                             {
-                                if (imageFormat != "gif") skycode = skyseason + skycode;
+                                if (imageFormat != "gif") skycode = smallIconPrefix + skycode;
                             }
                             if (String.IsNullOrEmpty(skycode)) { skycode = "3200"; }
                             if (skycode == "s") skycode = "s3200";
@@ -1765,8 +1765,8 @@ namespace PelbeVik
                                 lit += "</td></tr></table>";
                             }
                             lit += "</td>";
-                            String cellClass = " style='" + forecastStyle + "'";
-                            String cellClass2 = cellClass.Replace("border-", "morder-"); // multiple borders draw heavier lines
+                            String cellStyle = " style='" + forecastStyle + "'";
+                            String innerCellStyle = cellStyle.Replace("border-", "morder-"); // multiple borders draw heavier lines
                             if (myShowNbrDays != 1)
                             {
                                 idx = 2;
@@ -1777,22 +1777,22 @@ namespace PelbeVik
                                 {
                                     if ((idx > 2) || (mySkipTodaysForecast == false))
                                     {
-                                        String iconName = iconPrefix + skyseason + node.GetAttribute("code") + "." + imageFormat;
+                                        String iconName = iconPrefix + smallIconPrefix + node.GetAttribute("code") + "." + imageFormat;
                                         if (layout != layouts.horizontal)
                                         {
                                             lit += "</tr><tr>";
                                         }
                                         if (layout == layouts.verticalWide)
                                         {
-                                            lit += "<td" + cellClass + "><table width=100% border=0><tr>";
+                                            lit += "<td" + cellStyle + "><table width=100% border=0><tr>";
                                             lit += "<td width=42 valign=top><img src='" + iconName + "'></td>";
-                                            lit += "<td valign=top" + cellClass2 + "><strong>" + node.GetAttribute("day") + "</strong>";
+                                            lit += "<td valign=top" + innerCellStyle + "><strong>" + node.GetAttribute("day") + "</strong>";
                                             if (myShowConditions)
                                             {
                                                 lit += "<br/>" + node.GetAttribute("text");
                                             }
                                             lit += "</td>";
-                                            lit += "<td align=right valign=top" + cellClass2 + "><nobr>";
+                                            lit += "<td align=right valign=top" + innerCellStyle + "><nobr>";
                                             if (!String.IsNullOrEmpty(loHi))
                                             {
                                                 String lh = loHi.Replace("{low}", node.GetAttribute("low") + "&deg;");
@@ -1808,7 +1808,7 @@ namespace PelbeVik
                                         }
                                         else
                                         {
-                                            lit += "<td" + cellClass + " valign=center align=center>";
+                                            lit += "<td" + cellStyle + " valign=center align=center>";
                                             lit += "<strong>" + node.GetAttribute("day") + "</strong><br/>";
                                             lit += "<img src='" + iconName + "' vspace=5><br/>";
                                             lit += "<nobr>";
@@ -1924,51 +1924,51 @@ namespace PelbeVik
                                 }
                                 if (ht.Contains("{timezone}"))
                                 {
-                                    String doffString = "UTC" + timezone;
+                                    String timezoneName = "UTC" + timezone;
                                     switch (timezone)
                                     {
                                         case "-8":
-                                            doffString = "PST";
+                                            timezoneName = "PST";
                                             break;
                                         case "-6":
-                                            doffString = "CST";
+                                            timezoneName = "CST";
                                             break;
                                         case "-5":
-                                            doffString = "EST";
+                                            timezoneName = "EST";
                                             break;
                                         case "-4":
-                                            doffString = "EDT";
+                                            timezoneName = "EDT";
                                             break;
                                         case "0":
-                                            doffString = "GMT";
+                                            timezoneName = "GMT";
                                             break;
                                         case "1":
-                                            doffString = "CET";
+                                            timezoneName = "CET";
                                             break;
                                         case "2":
-                                            doffString = "EET";
+                                            timezoneName = "EET";
                                             break;
                                         default:
                                             if (!timezone.StartsWith("-")) timezone="+"+timezone;
-                                            doffString = "UTC" + timezone;
+                                            timezoneName = "UTC" + timezone;
                                             break;
                                     }
-                                    ht = ht.Replace("{timezone}", doffString);
+                                    ht = ht.Replace("{timezone}", timezoneName);
                                 }
                                 lit += "<tr><td style='" + headerStyle + "'" + colspan + ">" + ht + "</td></tr>";
                             }
-                            Boolean hasMorder = false;
+                            Boolean showCurrentLabel = false;
                             if (currentStyle.StartsWith("current;"))
                             {
-                                hasMorder = true;
+                                showCurrentLabel = true;
                                 currentStyle = currentStyle.Replace("current;", "");
                             }
                             String imageFormat = "png";
-                            String skyseason = "s";
+                            String smallIconPrefix = "s";
                             if (currentStyle.EndsWith("/gif"))
                             {
                                 imageFormat = "gif";
-                                skyseason = "";
+                                smallIconPrefix = "";
                                 currentStyle = currentStyle.Replace("/gif", "");
                             }
                             lit += "<tr><td valign=top align=center style='" + currentStyle + "'>";
@@ -1981,12 +1981,12 @@ namespace PelbeVik
                                 lit += "<a href='" + serviceUrl + "' target=_blank>";
                             }
                             String iconVSpace = "";
-                            if (hasMorder)
+                            if (showCurrentLabel)
                             {
                                 lit += "<span class=TelleVioDay>Current</span><br/>";
                                 iconVSpace = " style='margin-top:5px'";
                             }
-                            if ((layout == layouts.horizontal) && (imageFormat != "gif")) skycode = skyseason + skycode;
+                            if ((layout == layouts.horizontal) && (imageFormat != "gif")) skycode = smallIconPrefix + skycode;
                             if (String.IsNullOrEmpty(skycode)) { skycode = "3200"; }
                             if (skycode == "s") skycode = "s3200";
                             lit += "<img src='" + iconPrefix + skycode + "." + imageFormat + "' border=0" + iconVSpace + ">";
@@ -2011,9 +2011,9 @@ namespace PelbeVik
                             }
                             if (_ShowLocalTime)
                             {
-                                ADtimezoneOffset = Double.Parse(timezone, CultureInfo.InvariantCulture);
+                                timezoneOffset = Double.Parse(timezone, CultureInfo.InvariantCulture);
                                 DateTime now = DateTime.UtcNow;
-                                now.AddHours(ADtimezoneOffset);
+                                now.AddHours(timezoneOffset);
                                 lit += "<br/><span id=AEWWorldclock></span>";
                             }
                             if (myShowDetails)
@@ -2031,8 +2031,8 @@ namespace PelbeVik
                                 lit += "</td></tr></table>";
                             }
                             lit += "</td>";
-                            String cellClass = " style='" + forecastStyle + "'";
-                            String cellClass2 = cellClass.Replace("border-", "morder-"); // multiple borders draw heavier lines
+                            String cellStyle = " style='" + forecastStyle + "'";
+                            String innerCellStyle = cellStyle.Replace("border-", "morder-"); // multiple borders draw heavier lines
                             if (myShowNbrDays != 1)
                             {
                                 int idx3 = myShowNbrDays;
@@ -2044,22 +2044,22 @@ namespace PelbeVik
                                     if ((idx > 2) || ((idx == 2) && (mySkipTodaysForecast == false)))
                                     {
                                         if (trace) dmp += "<li>Forecast:" + idx;
-                                        String iconName = iconPrefix + skyseason + node.GetAttribute("skycodeday") + "." + imageFormat;
+                                        String iconName = iconPrefix + smallIconPrefix + node.GetAttribute("skycodeday") + "." + imageFormat;
                                         if (layout != layouts.horizontal)
                                         {
                                             lit += "</tr><tr>";
                                         }
                                         if (layout == layouts.verticalWide)
                                         {
-                                            lit += "<td" + cellClass + "><table width=100% border=0><tr>";
+                                            lit += "<td" + cellStyle + "><table width=100% border=0><tr>";
                                             lit += "<td width=42 valign=top><img src='" + iconName + "'></td>";
-                                            lit += "<td valign=top" + cellClass2 + "><strong>" + node.GetAttribute("day") + "</strong>";
+                                            lit += "<td valign=top" + innerCellStyle + "><strong>" + node.GetAttribute("day") + "</strong>";
                                             if (myShowConditions)
                                             {
                                                 lit += "<br/>" + node.GetAttribute("skytextday");
                                             }
                                             lit += "</td>";
-                                            lit += "<td align=right valign=top" + cellClass2 + "><nobr>";
+                                            lit += "<td align=right valign=top" + innerCellStyle + "><nobr>";
                                             if (!String.IsNullOrEmpty(loHi))
                                             {
                                                 String lh = loHi.Replace("{low}", node.GetAttribute("low") + "&deg;");
@@ -2073,7 +2073,7 @@ namespace PelbeVik
                                             lit += "</nobr></td>";
                                             lit += "</tr></table></td>";
                                         } else {
-                                            lit += "<td" + cellClass + " valign=center align=center>";
+                                            lit += "<td" + cellStyle + " valign=center align=center>";
                                             lit += "<span style='text-transform:uppercase' class=TelleVioDay>" + node.GetAttribute("shortday") + "</span><br/>";
                                             lit += "<img src='" + iconName + "' vspace=5><br/>";
                                             lit += "<nobr>";
@@ -2110,9 +2110,9 @@ namespace PelbeVik
                     {
                         String shortMessage = "Error parsing the " + dataProvider + " Weather XML document:" + e.Message;
                         if (trace) dmp += "<li>" + e.StackTrace;
-                        if (!String.IsNullOrEmpty(dlog)) shortMessage = dlog;
+                        if (!String.IsNullOrEmpty(serviceError)) shortMessage = serviceError;
                         lit += "<br><b>" + locationName + "</b>: " + shortMessage;
-                        if (String.IsNullOrEmpty(dlog)) return;
+                        if (String.IsNullOrEmpty(serviceError)) return;
                     }
                 }
                 idx++;
@@ -2142,7 +2142,7 @@ namespace PelbeVik
                     lit += "  return(hrs+\":\"+min+ap)\n";
                     lit += "}\n";
                     lit += "function AEWWcurTime() {\n";
-                    lit += "  document.getElementById('AEWWorldclock').innerHTML = timeString(" + ADtimezoneOffset.ToString(CultureInfo.InvariantCulture) + ");";
+                    lit += "  document.getElementById('AEWWorldclock').innerHTML = timeString(" + timezoneOffset.ToString(CultureInfo.InvariantCulture) + ");";
                     lit += "  t=setTimeout(\"AEWWcurTime()\",10000)\n";
                     lit += "}\n";
                     lit += "AEWWcurTime();\n";
@@ -2287,37 +2287,37 @@ namespace PelbeVik
                 }
                 writer.Write(header);
                 #region <City-Select>
-                String citylook = "";
+                String cityBox = "";
                 if (_hasCityTextbox)
                 {
                     this.EnsureChildControls();
-                    citylook = "<table class=AEWWcitybox border=0 cellpadding=3><tr><td class=AEWWcityboxcell valign=top NOWRAP>";
+                    cityBox = "<table class=AEWWcitybox border=0 cellpadding=3><tr><td class=AEWWcityboxcell valign=top NOWRAP>";
                     if (!String.IsNullOrEmpty(_Localization))
                     {
-                        citylook += localButtons[0] + ": ";
+                        cityBox += localButtons[0] + ": ";
                     }
                     else
                     {
-                        citylook += "City: ";
+                        cityBox += "City: ";
                     }
                     StringWriter sw = new StringWriter();
                     HtmlTextWriter hw = new HtmlTextWriter(sw);
                     CityTextbox.RenderControl(hw);
-                    citylook += hw.InnerWriter.ToString();
+                    cityBox += hw.InnerWriter.ToString();
                     if (personalized)
                     {
-                        citylook += "</td></tr><tr><td class=AEWWbuttonCell>";
+                        cityBox += "</td></tr><tr><td class=AEWWbuttonCell>";
                     }
                     else
                     {
-                        citylook += "&nbsp;";
+                        cityBox += "&nbsp;";
                     }
                     try
                     {
                         StringWriter sb = new StringWriter();
                         HtmlTextWriter hb = new HtmlTextWriter(sb);
                         CityButton.RenderControl(hb);
-                        citylook += hb.InnerWriter.ToString();
+                        cityBox += hb.InnerWriter.ToString();
                     }
                     catch (Exception e)
                     {
@@ -2325,15 +2325,15 @@ namespace PelbeVik
                     }
                     if (personalized)
                     {
-                        citylook += "&nbsp;";
+                        cityBox += "&nbsp;";
                         StringWriter sb = new StringWriter();
                         HtmlTextWriter hb = new HtmlTextWriter(sb);
                         AddCityButton.RenderControl(hb);
                         MyCitiesButton.RenderControl(hb);
                         DeleteCityButton.RenderControl(hb);
-                        citylook += hb.InnerWriter.ToString();
+                        cityBox += hb.InnerWriter.ToString();
                     }
-                    citylook += "</td></tr></table>";
+                    cityBox += "</td></tr></table>";
                     if (personalized)
                     {
                         String prurl = HttpContext.Current.Request.Url.PathAndQuery;
@@ -2342,11 +2342,11 @@ namespace PelbeVik
                         rscript += "  if (returnValue != null) location.href = '" + HttpUtility.JavaScriptStringEncode(prurl) + "';\n";
                         rscript += "};\n";
                         rscript += "</script>\n";
-                        citylook += rscript;
+                        cityBox += rscript;
                     }
                     if (!cityBoxBottom && !ajax)
                     {
-                        writer.Write(citylook);
+                        writer.Write(cityBox);
                     }
                     if ((isConnected == false) && (cityViaUrl == false) || (justClicked))
                     {
@@ -2389,7 +2389,7 @@ namespace PelbeVik
                 #endregion
                 if ((_hasCityTextbox) && (cityBoxBottom) && (!ajax))
                 {
-                    writer.Write(citylook);
+                    writer.Write(cityBox);
                 }
                 writer.Write(footer);
                 if (mline != "")
