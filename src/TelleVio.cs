@@ -416,8 +416,7 @@ namespace PelbeVik
             MyEditor p = new MyEditor();
             p.ID = this.ID + "_editorPart";
             editorParts.Add(p);
-            EditorPartCollection editorPartCollection = new EditorPartCollection(editorParts);
-            return editorPartCollection;
+            return new EditorPartCollection(editorParts);
         }
 
         private void ReceiveField(object objField)
@@ -1001,8 +1000,7 @@ namespace PelbeVik
                 if (trace) dmp += "<li>Uses City:" + HttpUtility.HtmlEncode(cityState);
             } else {
                 if (trace) dmp += "<li>Start AD reading";
-                String connectedUserId = "";
-                connectedUserId = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+                String connectedUserId = System.Web.HttpContext.Current.User.Identity.Name.ToString();
                 if (trace) dmp += "<li>User=" + connectedUserId;
                 if ((connectedUserId == "") || (connectedUserId.Contains("\\") == false))
                 {
@@ -1053,11 +1051,9 @@ namespace PelbeVik
                         try
                         {
                             if (trace) dmp += "<li>get AD city, country and state information for:" + connectedUser + "<br>" + adServer + "|" + adRoot + "|" + userName + "|" + (String.IsNullOrEmpty(password) ? "" : "*****");
-                            DirectoryEntry entry = null;
-                            DirectorySearcher searcher = null;
-                            entry = new DirectoryEntry(adServer + "/" + adRoot, userName, password, AuthenticationTypes.None);
+                            DirectoryEntry entry = new DirectoryEntry(adServer + "/" + adRoot, userName, password, AuthenticationTypes.None);
                             if (trace) dmp += "..A";
-                            searcher = new DirectorySearcher(entry);
+                            DirectorySearcher searcher = new DirectorySearcher(entry);
                             if (trace) dmp += "..B";
                             String ldapUser = connectedUser.Replace("\\", "\\5c").Replace("*", "\\2a").Replace("(", "\\28").Replace(")", "\\29").Replace("\0", "\\00");
                             searcher.Filter = string.Format("(sAMAccountName={0})", ldapUser);
@@ -1340,7 +1336,6 @@ namespace PelbeVik
                         try
                         {
                             String culture = "";
-                            String par = "";
                             hasPrefix = location.StartsWith("!");
                             if (hasPrefix) location = location.Substring(1);
                             if (!String.IsNullOrEmpty(_Culture))
@@ -1362,7 +1357,7 @@ namespace PelbeVik
                             }
                             else
                             {
-                                weatherUri = serviceUrl + "&wealocations=" + par + location + "&weadegreetype=" + degreeType + culture;
+                                weatherUri = serviceUrl + "&wealocations=" + location + "&weadegreetype=" + degreeType + culture;
                             }
                             if (trace) dmp += "<li>Provider URL=" + weatherUri;
                             System.Net.HttpWebRequest conn = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(weatherUri);
@@ -1455,7 +1450,7 @@ namespace PelbeVik
                 layouts layout = _Layout;
                 if ((isTile) && (System.Web.HttpContext.Current.Request.QueryString["layout"] != null))
                 {
-                    layout = (layouts)(Enum.Parse(typeof(layouts), System.Web.HttpContext.Current.Request.QueryString["layout"]));
+                    layout = (layouts)Enum.Parse(typeof(layouts), System.Web.HttpContext.Current.Request.QueryString["layout"]);
                 }
                 if (layout != layouts.horizontal)
                 {
@@ -1772,7 +1767,6 @@ namespace PelbeVik
                                 idx = 2;
                                 nodeList = wxmlDoc.GetElementsByTagName("yweather:forecast");
                                 String loHi = ConfigurationSettings.AppSettings["AEWW_LowHigh"];
-                                int t = myShowNbrDays;
                                 foreach (System.Xml.XmlElement node in nodeList)
                                 {
                                     if ((idx > 2) || (mySkipTodaysForecast == false))
@@ -1832,7 +1826,7 @@ namespace PelbeVik
                                         }
                                     }
                                     idx++;
-                                    if (idx > t)
+                                    if (idx > myShowNbrDays)
                                     {
                                         break;
                                     }
@@ -2012,8 +2006,6 @@ namespace PelbeVik
                             if (_ShowLocalTime)
                             {
                                 timezoneOffset = Double.Parse(timezone, CultureInfo.InvariantCulture);
-                                DateTime now = DateTime.UtcNow;
-                                now.AddHours(timezoneOffset);
                                 lit += "<br/><span id=AEWWorldclock></span>";
                             }
                             if (myShowDetails)
@@ -2035,7 +2027,6 @@ namespace PelbeVik
                             String innerCellStyle = cellStyle.Replace("border-", "morder-"); // multiple borders draw heavier lines
                             if (myShowNbrDays != 1)
                             {
-                                int idx3 = myShowNbrDays;
                                 idx = 2;
                                 nodeList = wxmlDoc.GetElementsByTagName("forecast");
                                 String loHi = ConfigurationSettings.AppSettings["AEWW_LowHigh"];
@@ -2096,7 +2087,7 @@ namespace PelbeVik
                                         }
                                     }
                                     idx++;
-                                    if (idx > idx3)
+                                    if (idx > myShowNbrDays)
                                     {
                                         break;
                                     }
